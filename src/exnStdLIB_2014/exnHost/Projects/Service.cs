@@ -5,10 +5,6 @@ using System.IO;
 using HostServices;
 using ILStandardLIB;
 using ILVSLib;
-using ILVSLib.MarkupLayers;
-using ILVSLib.MarkupLayers.Measurements;
-using ILVSLib.MarkupLayers.Shapes;
-using unvanisRsrc = ILVSLib.Resources.Extended.exnResources;
 using E = System.Windows.Forms;
 
 namespace exnHost

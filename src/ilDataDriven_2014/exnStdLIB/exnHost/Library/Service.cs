@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ILStandardLIB;
 using ILVSLib;
-using unvanisRsrc = ILVSLib.Resources.Extended.exnResources;
 
 namespace exnHost
 {
