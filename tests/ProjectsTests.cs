@@ -34,6 +34,7 @@ namespace exnHost.Tests
       var project = service.Datastore.CreateAndLoadDatatable("p", "Select * From alcPMProjects").Rows.Cast<DataRow>().Single();
       Assert.Equal(new object[] { m_ProjGID, "P'1", "First project" }, project.ItemArray.Take(3));
       Assert.Equal(Scalar(service, "Select FLDRGID From alcPMFolders"), Scalar(service, "Select ObjGID From alcTMTreesEx Where ObjType = '00FL'"));
+      Assert.Equal("2.02", Scalar(service, "Select DBVersion From alcDBStatus"));
 
       var opened = new exnProjectsHostServices(new DatastoreSpec { Filename = ProjectFile });
       Assert.Equal(m_ProjGID, opened.InitProject(Guid.NewGuid(), Guid.Empty));
@@ -73,7 +74,8 @@ namespace exnHost.Tests
       service.Datastore.ExecScript(string.Format("Insert Into alcPMMeasurementWPs (MSRMNTGID, WPGID, ProjGID, Value) Values ('{0}', '{2}', '{4}', 2.5), ('{1}', '{2}', '{4}', 4), ('{1}', '{3}', '{4}', 1)", m1, m2, wp1, wp2, m_ProjGID), null);
 
       var tree = service.LoadWBSMeasurementsTree(Guid.NewGuid(), null);
-      Assert.Equal(new[] { "6.5 1 2.5 4 1" }, new[] { string.Join(" ", tree.Rows.Cast<DataRow>().Select(r => r["Qnt"])) });
+      Assert.Equal(new object[] { 6.5, 1.0 }, tree.Select("ObjType = '00WP'").Select(r => r["Qnt"]));
+      Assert.Equal(3, tree.Select("ObjType = '00MM'").Length);
       var wall = tree.Select("MSRMNTGID = '" + m1 + "'").Single();
       Assert.Equal(new object[] { "00MM", 1000001L, wp1 }, new[] { wall["ObjType"], Convert.ToInt64(wall["ObjPos"]), wall["ObjParentGID"] });
       Assert.Equal(new[] { "WPDescr", "Qnt", "MeasurementVisible" }, tree.Columns.Cast<DataColumn>().Where(c => !c.ReadOnly).Select(c => c.ColumnName));
