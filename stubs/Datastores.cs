@@ -62,24 +62,17 @@ namespace ILVSLib.Datastores
     {
     }
 
+    // This stand-in begins no transaction, so the txn that callers hand on is always null and each call opens the file.
     private T Run<T>(string sql, object txn, Func<SqliteCommand, T> run)
     {
-      var tr = txn as SqliteTransaction;
-      var conn = tr?.Connection ?? new SqliteConnection(m_ConnStr + ";FailIfMissing=True");
-      try
+      using (var conn = new SqliteConnection(m_ConnStr + ";FailIfMissing=True"))
       {
-        if (tr == null)
-          conn.Open();
+        conn.Open();
         var result = default(T);
         foreach (var stmt in ToSqlite(sql))
-          using (var cmd = new SqliteCommand(stmt, conn, tr))
+          using (var cmd = new SqliteCommand(stmt, conn))
             result = run(cmd);
         return result;
-      }
-      finally
-      {
-        if (tr == null)
-          conn.Dispose();
       }
     }
 

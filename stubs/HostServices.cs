@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using ILVSLib.Datastores;
 
 namespace HostServices
@@ -62,14 +63,8 @@ namespace HostServices
       foreach (DBTbl tbl in tables ?? new HashSet<DBTbl>((DBTbl[])Enum.GetValues(typeof(DBTbl))))
         foreach (DataRow row in data.Tables["alcLIB" + tbl].Rows)
         {
-          var cols = new List<string>();
-          var values = new List<string>();
-          foreach (DataColumn col in row.Table.Columns)
-          {
-            cols.Add(col.ColumnName);
-            values.Add("N'" + row[col].ToString().Replace("'", "''") + "'");
-          }
-          Datastore.ExecScript(string.Format("Insert Into alcLIB{0} ({1}) Values ({2})", tbl, string.Join(",", cols), string.Join(",", values)), null);
+          var cols = row.Table.Columns.Cast<DataColumn>();
+          Datastore.ExecScript(string.Format("Insert Into alcLIB{0} ({1}) Values ({2})", tbl, string.Join(",", cols.Select(c => c.ColumnName)), string.Join(",", cols.Select(c => "N'" + row[c].ToString().Replace("'", "''") + "'"))), null);
         }
     }
   }
