@@ -5,7 +5,7 @@ using System.IO;
 using HostServices;
 using ILStandardLIB;
 using ILVSLib;
-using E = System.Windows.Forms;
+using System.Windows.Forms;
 
 namespace exnHost
 {
@@ -143,12 +143,12 @@ namespace exnHost
         ((ILVSLib.Datastores.DatastoreSpecBase)dsSpec).Filename = projSpec;
       else
       {
-        E.OpenFileDialog dlg = new E.OpenFileDialog
+        OpenFileDialog dlg = new OpenFileDialog
         {
           Filter = $"SDF {ilStandardLIB.RsrcMngr.rsrcGetMessage("Files")} (*.SDF)|*.SDF|{ilStandardLIB.RsrcMngr.rsrcGetMessage("AllFiles")} (*.*)|*.*"
         };
 
-        if (dlg.ShowDialog() != E.DialogResult.OK)
+        if (dlg.ShowDialog() != DialogResult.OK)
           return System.Guid.Empty;
 
 
