@@ -17,7 +17,7 @@ namespace exnHost
             {
                 if (this.m_Datastore == null)
                 {
-                    this.m_Datastore = ILVSLib.Datastores.Datastores.CreateDatastore(ILVSLib.Datastores.CompactSQLServerDatastore.PrepareConnectionString((string)this.LibFileName), ILVSLib.Datastores.ConnectionType.DCCompactSQLServer);
+                    this.m_Datastore = ILVSLib.Datastores.Datastores.CreateDatastore(ILVSLib.Datastores.CompactSQLServerDatastore.PrepareConnectionString(this.LibFileName), ILVSLib.Datastores.ConnectionType.DCCompactSQLServer);
                     this.PrepareLibFile();
                 }
                 return this.m_Datastore;

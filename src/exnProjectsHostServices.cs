@@ -22,7 +22,7 @@ namespace exnHost
       get
       {
         if (this.m_Datastore == null)
-          this.m_Datastore = ILVSLib.Datastores.Datastores.CreateDatastore(ILVSLib.Datastores.CompactSQLServerDatastore.PrepareConnectionString(((ILVSLib.Datastores.DatastoreSpecBase)this.dsSpec).Filename), ILVSLib.Datastores.ConnectionType.DCCompactSQLServer);
+          this.m_Datastore = ILVSLib.Datastores.Datastores.CreateDatastore(ILVSLib.Datastores.CompactSQLServerDatastore.PrepareConnectionString(this.dsSpec.Filename), ILVSLib.Datastores.ConnectionType.DCCompactSQLServer);
         return this.m_Datastore;
       }
     }
@@ -35,10 +35,8 @@ namespace exnHost
 
       var  drngId    = (DRNGGID ?? "").Replace("'", "''");
       var title    = DRNGTitle.Replace("'", "''");
-      var drngGid    = System.Guid.Empty;
 
-
-      var cmd = string.Format(cmdText, drngId, title, drngGid.ToString());
+      var cmd = string.Format(cmdText, drngId, title, Guid.Empty);
 
       var tbl = Datastore.CreateAndLoadDatatable("Drawings", cmd);
 
@@ -126,7 +124,7 @@ namespace exnHost
     {
       try
       {
-        var temp = Datastore.CreateAndLoadDatatable("temp", "Select * From alcPMProjects");
+        Datastore.CreateAndLoadDatatable("temp", "Select * From alcPMProjects");
       }
       catch (Exception e)
       {
@@ -140,7 +138,7 @@ namespace exnHost
     public override System.Guid SelectProject(System.Guid operationId, string projSpec = null)
     {
       if (!String.IsNullOrEmpty(projSpec))
-        ((ILVSLib.Datastores.DatastoreSpecBase)dsSpec).Filename = projSpec;
+        dsSpec.Filename = projSpec;
       else
       {
         OpenFileDialog dlg = new OpenFileDialog
@@ -152,7 +150,7 @@ namespace exnHost
           return System.Guid.Empty;
 
 
-        ((ILVSLib.Datastores.DatastoreSpecBase)this.dsSpec).Filename = dlg.FileName;
+        this.dsSpec.Filename = dlg.FileName;
         }
 
       if (!IsValid())
@@ -160,9 +158,8 @@ namespace exnHost
 
 
       this.InitProject(operationId, System.Guid.Empty);
-      var prjGID  = new System.Guid(ProjGID);
 
-      return prjGID;
+      return new System.Guid(ProjGID);
     }
 
     private System.Resources.ResourceManager RsrcManager { get { return new System.Resources.ResourceManager("exnHost.exnResources", System.Reflection.Assembly.GetExecutingAssembly()); } }
@@ -171,18 +168,16 @@ namespace exnHost
 
     public override bool SetupNewProject(System.Guid    projGID, string fname, string code, string title, object txn)
     {
-      var spec = (ILVSLib.Datastores.DatastoreSpecBase)dsSpec;
-
       try
       {
         if (fname != "")
         {
-          spec.Filename				= fname;
+          dsSpec.Filename				= fname;
 
-          if (System.IO.File.Exists(spec.Filename))
-            System.IO.File.Delete(spec.Filename);
+          if (System.IO.File.Exists(dsSpec.Filename))
+            System.IO.File.Delete(dsSpec.Filename);
 
-          Datastore.SetConnectionString(ILVSLib.Datastores.CompactSQLServerDatastore.PrepareConnectionString(spec.Filename));
+          Datastore.SetConnectionString(ILVSLib.Datastores.CompactSQLServerDatastore.PrepareConnectionString(dsSpec.Filename));
           Datastore.ClearSchemaTables();
           Datastore.CreateDB();
           Datastore.ExecMultipleScripts(DBScript);
@@ -192,7 +187,7 @@ namespace exnHost
         if (projGID != System.Guid.Empty)
         {
           this.SetProjGID(projGID);
-          this.Datastore.ExecScript((string) ("Insert Into alcPMProjects (ProjGID,ProjCode,ProjTitle,ProjType) Values ('" + ProjGID + "','" + (code ?? "").Replace("'", "''") + "','" + (title ?? "").Replace("'", "''") + "',0)"), (System.Data.DataRow)null, "", txn);
+          this.Datastore.ExecScript("Insert Into alcPMProjects (ProjGID,ProjCode,ProjTitle,ProjType) Values ('" + ProjGID + "','" + (code ?? "").Replace("'", "''") + "','" + (title ?? "").Replace("'", "''") + "',0)", null, "", txn);
           this.AddFirstFolder(txn);
           }
       }
@@ -200,8 +195,8 @@ namespace exnHost
       {
         try
         {
-          if (System.IO.File.Exists(spec.Filename))
-            System.IO.File.Delete(spec.Filename);
+          if (System.IO.File.Exists(dsSpec.Filename))
+            System.IO.File.Delete(dsSpec.Filename);
         }
         catch
         {
@@ -403,8 +398,8 @@ namespace exnHost
 
     protected override void SetDBUpdateInfo ()
     {
-      DBVersions             = new string[10] {"1.001", "1.002", "1.003", "1.004", "1.005", "1.006", "1.007", "1.008", "1.009", "1.010"};
-      exnDBUpdateMethods     = new HostServices.Service.exnDBUpdate[10] {
+      DBVersions             = new string[] {"1.001", "1.002", "1.003", "1.004", "1.005", "1.006", "1.007", "1.008", "1.009", "1.010"};
+      exnDBUpdateMethods     = new HostServices.Service.exnDBUpdate[] {
         new HostServices.Service.exnDBUpdate (exnDBVer1_000To1_001)
         , new HostServices.Service.exnDBUpdate (exnDBVer1_001To1_002)
         , new HostServices.Service.exnDBUpdate (exnDBVer1_002To1_003)
