@@ -29,12 +29,12 @@ namespace exnHost
 
     protected override HostServices.ApplicationMode AppMode => HostServices.ApplicationMode.Standard;
 
-    public override bool DrawingExistsInProject( string DRNGGID, string DRNGTitle)
+    public override bool DrawingExistsInProject(string DRNGGID, string DRNGTitle)
     {
       string cmdText = "Select DRNGGID From alcPMDrawings Where (DRNGGID <> '{0}') and (DRNGTitle = N'{1}') and (DRNGDrawingGID = '{2}')";
 
-      var  drngId    = (DRNGGID ?? "").Replace("'", "''");
-      var title    = DRNGTitle.Replace("'", "''");
+      var drngId = (DRNGGID ?? "").Replace("'", "''");
+      var title = DRNGTitle.Replace("'", "''");
 
       var cmd = string.Format(cmdText, drngId, title, Guid.Empty);
 
@@ -59,7 +59,7 @@ namespace exnHost
       }
 
     public override DataTable LoadWBSMeasurementsTree(Guid operationId, object prms, object txn = null) {
-      string cmd = "Select NEWID() as WPGID, cast(MSRMNTDescr as nvarchar(500)) as WPDescr, cast('' as nvarchar(10)) as WPUnit, cast('' as nvarchar(50)) as WPCode, " + "cast (null as float) as WPPrice, WPGID as ObjParentGID, '00MM' as ObjType, (" + this.m_MsrmntNoBase + " + MSRMNTId) as ObjPos, Value as Qnt, " + "alcPMMeasurements.MSRMNTGID, alcPMMeasurements.MSRMNTDRNGGID as SheetGID, alcPMMeasurements.MSRMNTMCGID, alcPMMeasurements.MSRMNTOwnerGID, alcPMMeasurements.MSRMNTColor, 0 as MeasurementVisible, alcPMMeasurements.MSRMNTType, alcPMMeasurements.MSRMNTLabel " + "From alcPMMeasurementWPs " + "Inner Join alcPMMeasurements On alcPMMeasurements.MSRMNTGID = alcPMMeasurementWPs.MSRMNTGID " + "Where (WPGID <> '" + Guid.Empty.ToString() + "') ";
+      string cmd = "Select NEWID() as WPGID, cast(MSRMNTDescr as nvarchar(500)) as WPDescr, cast('' as nvarchar(10)) as WPUnit, cast('' as nvarchar(50)) as WPCode, cast (null as float) as WPPrice, WPGID as ObjParentGID, '00MM' as ObjType, (" + this.m_MsrmntNoBase + " + MSRMNTId) as ObjPos, Value as Qnt, alcPMMeasurements.MSRMNTGID, alcPMMeasurements.MSRMNTDRNGGID as SheetGID, alcPMMeasurements.MSRMNTMCGID, alcPMMeasurements.MSRMNTOwnerGID, alcPMMeasurements.MSRMNTColor, 0 as MeasurementVisible, alcPMMeasurements.MSRMNTType, alcPMMeasurements.MSRMNTLabel From alcPMMeasurementWPs Inner Join alcPMMeasurements On alcPMMeasurements.MSRMNTGID = alcPMMeasurementWPs.MSRMNTGID Where (WPGID <> '" + Guid.Empty.ToString() + "') ";
 
       if (prms != null)
         cmd += string.Format(" and (alcPMMeasurements.MSRMNTGID = '{0}') ", (prms.ToString() ?? "").Replace("'", "''"));
@@ -71,7 +71,7 @@ namespace exnHost
       if (prms != null)
         swps = measurements;
       else {
-        cmd = "Select alcPMWP.*,ObjParentGID,ObjType,ObjPos, cast(Null as float) as Qnt From alcPMWP " + "Inner Join alcTMTrees On alcTMTrees.ObjGID = WPGID";
+        cmd = "Select alcPMWP.*,ObjParentGID,ObjType,ObjPos, cast(Null as float) as Qnt From alcPMWP Inner Join alcTMTrees On alcTMTrees.ObjGID = WPGID";
         System.Data.DataTable wps = Datastore.CreateAndLoadDatatable("wps", cmd, txn);
 
         this.UpdateWBSMeasurementQnts(wps, null, "WPGID");
@@ -79,23 +79,23 @@ namespace exnHost
         swps = ilLIB.MergeTables(wps, measurements, true);
         }
 
-      swps.TableName                                                                                    = HostServices.DataItem.msrmntstree.ToString();
+      swps.TableName = HostServices.DataItem.msrmntstree.ToString();
       ilLIB.SetColumnsToEditable(swps, "MeasurementVisible;Qnt;WPDescr");
 
       return swps;
       }
 
-    public override object GetGroupParent( System.Data.DataTable dt)
+    public override object GetGroupParent(System.Data.DataTable dt)
     {
       return System.Guid.Empty;
     }
 
-    public override bool AllowMoveLeft( System.Data.DataTable dt, object CurRowWPGID)
+    public override bool AllowMoveLeft(System.Data.DataTable dt, object CurRowWPGID)
     {
       return true;
     }
 
-    public override System.Guid InitProject(System.Guid    operationId, System.Guid    projGID)
+    public override System.Guid InitProject(System.Guid operationId, System.Guid projGID)
     {
       try
       {
@@ -113,7 +113,7 @@ namespace exnHost
       if (prjRow.Rows.Count != 1)
         ilLIB.ThrowExceptionSNH("Project row not found");
 
-      var  prjGID = new System.Guid(prjRow.Rows[0]["ProjGID"].ToString());
+      var prjGID = new System.Guid(prjRow.Rows[0]["ProjGID"].ToString());
 
       SetProjGID(prjGID);
 
@@ -166,13 +166,13 @@ namespace exnHost
 
     protected override string DBScript => (string)RsrcManager.GetObject(HostServices.ProjectsService.ProjectsDB);
 
-    public override bool SetupNewProject(System.Guid    projGID, string fname, string code, string title, object txn)
+    public override bool SetupNewProject(System.Guid projGID, string fname, string code, string title, object txn)
     {
       try
       {
         if (fname != "")
         {
-          dsSpec.Filename				= fname;
+          dsSpec.Filename = fname;
 
           if (System.IO.File.Exists(dsSpec.Filename))
             System.IO.File.Delete(dsSpec.Filename);
