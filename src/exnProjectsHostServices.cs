@@ -424,14 +424,14 @@ namespace exnHost
       {
         CheckingDB = true;
         Ver10To11();
-         var flag = Ver11To12();
-         flag     = Ver12To13() || flag;
-         flag     = Ver13To14() || flag;
-         flag     = Ver14To15() || flag;
-                   Ver15To16();
+        Ver11To12();
+        Ver12To13();
+        Ver13To14();
+        Ver14To15();
+        Ver15To16();
 
-                   if (DBUpdate ())
-                     Datastore.ClearSchemaTables ();
+        if (DBUpdate ())
+          Datastore.ClearSchemaTables ();
       }
       finally
       {
