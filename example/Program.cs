@@ -1,4 +1,5 @@
-// The host's part, and no more: creates the two services, checks the library, and runs one project job a verb.
+// Stands in for the host application that loads exnHost: creates the two services, checks the library, and runs
+// one project job a verb.
 using System;
 using System.Data;
 using System.IO;

@@ -28,7 +28,6 @@ namespace exnHost
 
         protected override string DBScript
         {
-
             get { return (string)RsrcManager.GetObject(HostServices.LibraryService.LibraryDB); }
         }
         private void Ver000To001()
@@ -146,7 +145,4 @@ namespace exnHost
             base.LoadDefaultData(null);
         }
     }
-
-
-
 }

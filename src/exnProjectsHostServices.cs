@@ -149,13 +149,11 @@ namespace exnHost
         if (dlg.ShowDialog() != DialogResult.OK)
           return System.Guid.Empty;
 
-
         this.dsSpec.Filename = dlg.FileName;
         }
 
       if (!IsValid())
         return Guid.Empty;
-
 
       this.InitProject(operationId, System.Guid.Empty);
 
@@ -214,7 +212,6 @@ namespace exnHost
     {
       if (Datastore.ColumnExists ("alcPMDrawings", "DRNGDrawingGID"))
         return;
-
 
       ilLIB.ApplicationGlobalObject.DisableSplitDrawings ();
     }
